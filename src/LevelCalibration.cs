@@ -1,0 +1,41 @@
+namespace Branedor.Sulfur.DynamicPressure
+{
+    /// <summary>
+    /// Per-level baseline every budget/threat/alive-cap reading is scaled against, so the
+    /// same presets behave correctly on a small level and a large one.
+    /// </summary>
+    internal struct LevelCalibration
+    {
+        /// <summary>Threat budget one rolled pack is worth.</summary>
+        public float PackBudget;
+
+        /// <summary>Expected pack rolls per room.</summary>
+        public float PackDensity;
+
+        /// <summary>Rooms that can spawn packs; the level threat scales with these.</summary>
+        public int SpawnableRooms;
+
+        /// <summary>Furthest route room; unlocks are expressed as a fraction of this.</summary>
+        public int RouteRooms;
+
+        /// <summary>Mean weighted point cost of a live ladder pick.</summary>
+        public float AverageUnitCost;
+
+        /// <summary>Expected threat over the whole level: density rolls per room times the budget each rolled pack is worth.</summary>
+        public float LevelThreat
+        {
+            get
+            {
+                // No spawnable rooms means no threat. TotalBudget then rests on
+                // MinimumUnitsPerLevel alone, and RoomThreat's Max(1, …) avoids dividing by zero.
+                if (SpawnableRooms <= 0) return 0f;
+                // Rounds up to whole packs. Example: 7 rooms * 0.5 density = 3.5, so 4 packs; with
+                // PackBudget 5, that is 20.
+                return (float)System.Math.Ceiling(SpawnableRooms * PackDensity) * PackBudget;
+            }
+        }
+
+        /// <summary>LevelThreat per spawnable room.</summary>
+        public float RoomThreat => LevelThreat / System.Math.Max(1, SpawnableRooms);
+    }
+}
