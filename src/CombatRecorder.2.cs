@@ -13,206 +13,17 @@ namespace Branedor.Sulfur.DynamicPressure
     /// and across all sessions, and joins recent sessions into an export. Every file operation is
     /// caught so recording failures never reach the caller.
     /// </summary>
-    internal sealed class CombatRecorder
+    internal sealed partial class CombatRecorder
     {
-        private const string SessionPrefix = "session-";
-        private const string ExportPrefix = "dynamicpressure-feedback-";
-        private const string Extension = ".jsonl";
-        /// <summary>
-        /// Lines buffered before a flush; a failed flush raises the threshold by FlushRetryLines so
-        /// the next attempt waits for 500 more lines instead of retrying on every record.
-        /// </summary>
-        private const int FlushAtLines = 2000;
-        private const int FlushRetryLines = 500;
-        private const int KeepSessions = 20;
-        private const int KeepExports = 3;
-        private const int ExportSessions = 5;
-        private const int MaxFlushFailures = 3;
-        /// <summary>
-        /// Width of the "yyyyMMdd-HHmmss" stamp, e.g. "20240101-120000" is 15 characters; Stamp and
-        /// Suffix depend on it matching the format in UniquePath.
-        /// </summary>
-        private const int StampLength = 15;
-        private const long MaxSessionBytes = 5L * 1024 * 1024;
-        private const long MaxTotalBytes = 20L * 1024 * 1024;
-
-        private readonly string _directory;
-        private readonly BepInEx.Logging.ManualLogSource _log;
-        private readonly Func<DateTime> _now;
-        private readonly List<string> _buffer = new List<string>();
-        private string _sessionPath;
-        private long _sessionBytes;
-        private bool _stopped;
-        private bool _unavailable;
-        private int _flushFailures;
-        /// <summary>
-        /// Changes after a failed flush and returns to FlushAtLines after a successful one.
-        /// </summary>
-        private int _flushAtLines = FlushAtLines;
-
-        public CombatRecorder(string directory, BepInEx.Logging.ManualLogSource log, Func<DateTime> now = null)
-        {
-            _directory = directory;
-            _log = log;
-            _now = now ?? (() => DateTime.Now);
-        }
-
-        public bool IsRecording { get { return _sessionPath != null && !_stopped; } }
-        /// A session is open (even one that was silenced), or recording could not start;
-        /// either way Stop still has to be called to reset the recorder.
-        public bool NeedsStop { get { return _sessionPath != null || _unavailable; } }
-        public bool HasRecordedData
-        {
-            get
-            {
-                try
-                {
-                    return Directory.Exists(_directory)
-                        && Files(SessionPrefix).Any(f => f.Length > 0);
-                }
-                catch (Exception) { return false; }
-            }
-        }
-
-        public void Start()
-        {
-            // A second Start while a session is open, or after a failure, is ignored until Stop
-            // resets the recorder.
-            if (_sessionPath != null || _unavailable)
-            {
-                return;
-            }
-            try
-            {
-                Directory.CreateDirectory(_directory);
-                _sessionPath = UniquePath(SessionPrefix);
-                _sessionBytes = 0;
-                _flushFailures = 0;
-                _stopped = false;
-            }
-            catch (Exception e)
-            {
-                _sessionPath = null;
-                _unavailable = true;
-                if (_log != null) _log.LogWarning("Combat data recording is unavailable: " + e.GetType().Name);
-                return;
-            }
-            // Keeps one slot fewer than KeepSessions because the new session file does not exist
-            // yet; with 20 kept, it makes the twentieth once written.
-            PruneQuietly(SessionPrefix, KeepSessions - 1, null);
-        }
-
-        public void Stop()
-        {
-            // Flush runs before the state is cleared, because it returns early once _sessionPath
-            // is null.
-            Flush();
-            _buffer.Clear();
-            _sessionPath = null;
-            _sessionBytes = 0;
-            _stopped = false;
-            _unavailable = false;
-            _flushFailures = 0;
-        }
-
-        /// Never throws out of a record call: a bug here must not become a pressure bug.
-        public void Record(string kind, float time, params object[] fields)
-        {
-            if (!IsRecording)
-            {
-                return;
-            }
-            if (fields == null)
-            {
-                fields = new object[0];
-            }
-            var line = new StringBuilder(128);
-            line.Append("{\"e\":");
-            AppendValue(line, kind);
-            line.Append(",\"t\":");
-            AppendValue(line, time);
-            // Fields come as key/value pairs; a trailing key with no value is dropped, e.g. ("a",
-            // 1, "b") writes only "a":1.
-            for (int i = 0; i + 1 < fields.Length; i += 2)
-            {
-                line.Append(',');
-                AppendValue(line, Convert.ToString(fields[i], CultureInfo.InvariantCulture));
-                line.Append(':');
-                AppendValue(line, fields[i + 1]);
-            }
-            line.Append('}');
-            _buffer.Add(line.ToString());
-            if (_buffer.Count >= _flushAtLines)
-            {
-                Flush();
-            }
-        }
-
-        public void Flush()
-        {
-            // After Silence nothing more is written in this session, though the buffer may fill
-            // again until Stop.
-            if (_buffer.Count == 0 || _sessionPath == null || _stopped)
-            {
-                return;
-            }
-            var text = new StringBuilder();
-            long bytes = 0;
-            int taken = 0;
-            bool full = false;
-            foreach (var line in _buffer)
-            {
-                // The extra byte is the newline written after each line.
-                long length = Encoding.UTF8.GetByteCount(line) + 1;
-                // Lines are taken in order and stop at the first one that would exceed 5 MiB, so a
-                // session file is never cut mid-line.
-                if (_sessionBytes + bytes + length > MaxSessionBytes)
-                {
-                    full = true;
-                    break;
-                }
-                text.Append(line).Append('\n');
-                bytes += length;
-                taken++;
-            }
-            try
-            {
-                if (taken > 0)
-                {
-                    File.AppendAllText(_sessionPath, text.ToString(), new UTF8Encoding(false));
-                }
-            }
-            catch (Exception e)
-            {
-                // The buffer is kept, so the failed lines are written again on the next attempt;
-                // after three failures in a row recording is silenced and the buffer dropped.
-                _flushAtLines = _buffer.Count + FlushRetryLines;
-                if (++_flushFailures >= MaxFlushFailures)
-                {
-                    Silence("Combat data recording stopped: " + e.GetType().Name);
-                }
-                return;
-            }
-            _flushFailures = 0;
-            _flushAtLines = FlushAtLines;
-            _sessionBytes += bytes;
-            // Only the lines actually written are removed; any that did not fit are cleared by
-            // Silence below.
-            _buffer.RemoveRange(0, taken);
-            if (full)
-            {
-                Silence("Combat data recording stopped: this session reached its size limit.");
-                return;
-            }
-            // Runs only after a successful write that did not fill the session.
-            EnforceTotalLimit();
-        }
 
         /// Joins the newest sessions into one file, oldest first.
+        /// Packages the latest sessions into one file named after when it was made.
         public bool TryExport(out string exportPath)
         {
             exportPath = null;
             // Flushes first so the current session's buffered lines are in the export.
+            // The current session's buffered lines go to disk first, so they are part of the
+            // export.
             Flush();
             string temp = null;
             try
@@ -223,6 +34,10 @@ namespace Branedor.Sulfur.DynamicPressure
                 }
                 var chosen = new List<FileInfo>();
                 long budget = MaxTotalBytes;
+                // Only the five newest sessions are considered. An empty one, or one too large for
+                // what is left of 20 MiB, is skipped and not replaced by an older file. For
+                // example, with 5, 5, 12 and 3 MiB, the 12 MiB file no longer fits after 10 MiB
+                // are used, so 5, 5 and 3 go in.
                 // Looks at only the five newest sessions; a file larger than the remaining 20 MiB
                 // budget is skipped and a smaller, older one may still fit.
                 foreach (var file in Files(SessionPrefix).Take(ExportSessions))
@@ -238,7 +53,10 @@ namespace Branedor.Sulfur.DynamicPressure
                     return false;
                 }
                 // Files arrives newest first; reversing puts the export in chronological order.
+                //  Oldest first, so the file reads in the order things happened.
                 chosen.Reverse();
+                // Written under a temporary name and moved at the end, so a half-written export
+                // never carries the final name.
                 string destination = UniquePath(ExportPrefix);
                 // Writing to a temporary name and moving it afterwards means a partial export
                 // never has the final name, which PruneQuietly and Files would otherwise pick up
@@ -248,6 +66,8 @@ namespace Branedor.Sulfur.DynamicPressure
                 {
                     foreach (var file in chosen)
                     {
+                        // ReadWrite sharing lets a file be read while another handle still has it
+                        // open for writing.
                         // FileShare.ReadWrite lets the current session file be read while it may
                         // still be open for appending.
                         using (var input = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -257,6 +77,7 @@ namespace Branedor.Sulfur.DynamicPressure
                     }
                 }
                 File.Move(temp, destination);
+                // The move consumed the temp file, so the catch has nothing to clean up.
                 temp = null;
                 exportPath = destination;
             }
@@ -267,10 +88,12 @@ namespace Branedor.Sulfur.DynamicPressure
                 return false;
             }
             // The new export is always kept, and together with it at most three exports remain.
+            // With alwaysKeep set, the new export and the two newest others remain.
             PruneQuietly(ExportPrefix, KeepExports, exportPath);
             return true;
         }
 
+        /// Drops every buffered line and stays stopped until Stop resets the flag.
         private void Silence(string reason)
         {
             _buffer.Clear();
@@ -278,10 +101,13 @@ namespace Branedor.Sulfur.DynamicPressure
             if (_log != null) _log.LogWarning(reason);
         }
 
+        //  Files made within the same second get a counter after the stamp.
         private string UniquePath(string prefix)
         {
             string stamp = _now().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
             string path = Path.Combine(_directory, prefix + stamp + Extension);
+            // The second file in one second gets "-2" and the third gets "-3". The plain name
+            // sorts as 1.
             // A second file in the same second gets "-2", then "-3", and so on.
             for (int i = 2; File.Exists(path); i++)
             {
@@ -292,6 +118,7 @@ namespace Branedor.Sulfur.DynamicPressure
 
         /// Newest first. The timestamp is a culture-free prefix of fixed width, so it
         /// orders correctly as text; the disambiguating number is compared numerically.
+        //  Newest first: the stamp sorts as text and a second counter beats the plain name.
         private FileInfo[] Files(string prefix)
         {
             return new DirectoryInfo(_directory).GetFiles(prefix + "*.jsonl")
@@ -302,6 +129,7 @@ namespace Branedor.Sulfur.DynamicPressure
 
         private static string Stamp(string fileName, string prefix)
         {
+            // Names shorter than a stamp are compared whole.
             // Substring assumes the name starts with the prefix, which the GetFiles pattern
             // ensures.
             string name = Path.GetFileNameWithoutExtension(fileName).Substring(prefix.Length);
@@ -310,6 +138,8 @@ namespace Branedor.Sulfur.DynamicPressure
 
         private static int Suffix(string fileName, string prefix)
         {
+            // Skips the dash after the stamp. Anything that isn't a plain number counts as 1, like
+            // the unsuffixed name.
             string name = Path.GetFileNameWithoutExtension(fileName).Substring(prefix.Length);
             int number;
             // A name with no suffix counts as 1, so it sorts below its "-2" twin; comparing
@@ -328,9 +158,11 @@ namespace Branedor.Sulfur.DynamicPressure
                 {
                     // The protected file uses one of the kept slots, so others are trimmed to keep
                     // - 1.
+                    // The protected file takes one of the kept places.
                     keep--;
                     all = all.Where(f => !SamePath(f.FullName, alwaysKeep));
                 }
+                // A zero or negative keep deletes every listed file.
                 foreach (var stale in all.Skip(Math.Max(0, keep)).ToArray())
                 {
                     DeleteQuietly(stale.FullName);
@@ -339,10 +171,15 @@ namespace Branedor.Sulfur.DynamicPressure
             catch (Exception) { }
         }
 
+        //  Session files are part of the feedback too, so the combined cap has
+        //  to reach them. The file being written is never deleted.
         private void EnforceTotalLimit()
         {
             try
             {
+                // Totals run newest first. Deleted sizes still count, so once the total passes 20
+                // MiB every older file goes. For example, with 8, 8 and 6 MiB, the 6 MiB file tips
+                // it to 22 and is deleted.
                 long total = 0;
                 // Sums sizes newest first; once the running total passes 20 MiB, every older file
                 // is deleted, except the open session, which is never deleted here.
@@ -362,6 +199,7 @@ namespace Branedor.Sulfur.DynamicPressure
         {
             // Case-insensitive because Windows paths are; full paths make relative and absolute
             // forms compare equal.
+            // Case is ignored when comparing, the way Windows treats file names.
             return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
         }
 
@@ -374,6 +212,8 @@ namespace Branedor.Sulfur.DynamicPressure
             catch (Exception) { }
         }
 
+        /// Writes one JSON value. Check order matters: a string and an IDictionary are both
+        /// IEnumerable and would otherwise come out as arrays.
         internal static void AppendValue(StringBuilder line, object value)
         {
             if (value == null)
@@ -396,11 +236,13 @@ namespace Branedor.Sulfur.DynamicPressure
             if (value is float || value is double || value is decimal)
             {
                 double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                // JSON has no token for NaN or infinity, so these become null.
                 if (double.IsNaN(d) || double.IsInfinity(d))
                 {
                     line.Append("null");
                     return;
                 }
+                // At most three decimals: 1.23456 is written as 1.235, and 2.0 as 2.
                 line.Append(d.ToString("0.###", CultureInfo.InvariantCulture));
                 return;
             }
@@ -415,6 +257,7 @@ namespace Branedor.Sulfur.DynamicPressure
                 {
                     if (!first) line.Append(',');
                     first = false;
+                    // Keys become strings, since JSON object keys must be.
                     AppendString(line, Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
                     line.Append(':');
                     AppendValue(line, entry.Value);
@@ -437,6 +280,8 @@ namespace Branedor.Sulfur.DynamicPressure
                 line.Append(']');
                 return;
             }
+            // Boxed enums match none of these types, so they fall through and are written as their
+            // quoted name.
             if (IsWholeNumber(value))
             {
                 line.Append(Convert.ToString(value, CultureInfo.InvariantCulture));

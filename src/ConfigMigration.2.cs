@@ -10,11 +10,12 @@ namespace Branedor.Sulfur.DynamicPressure
     /// tuning value differed from its default, and backs up the file before it is rewritten.
     ///
     /// Only a file that still holds a legacy style section is examined; a fresh install has no file.
-    internal static class ConfigMigration
+    internal static partial class ConfigMigration
     {
         /// <summary>
         /// Presence of this section header marks a file written by the older version.
         /// </summary>
+        //  Only files written by 1.x have this section.
         private const string LegacyMarker = "[Style 1 - Light]";
         /// <summary>
         /// Existing backups are never overwritten, so a second run keeps the first, untouched copy.
@@ -23,69 +24,10 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>
         /// Used as the bind default, so a value equal to it means the key was absent from the file
         /// instead of present with some value.
+        /// Default for each probe, so a key missing from the file reads back as this value and not
+        /// as a real setting.
         /// </summary>
         private const string AbsentValue = "__dynamic_pressure_absent__";
-        private const string AutoSpawnKey = "EnableAutoSpawn";
-        private const string GeneralSection = "General";
-
-        private struct LegacyEntry
-        {
-            public readonly string Section;
-            public readonly string Key;
-            public readonly string Default;
-
-            public LegacyEntry(string section, string key, string defaultValue)
-            {
-                Section = section;
-                Key = key;
-                Default = defaultValue;
-            }
-        }
-
-        /// These must name the section and key the older version bound, so that removing the
-        /// probe entry below actually drops the legacy value from the rewritten file.
-        private static LegacyEntry[] BuildLegacyEntries()
-        {
-            // Each row lists section, then TargetPressure, SpawnCooldown, MaxSpawnPerWave,
-            // MaxModSpawnedAlive, MaxModSpawnedPerRoom and MaxModSpawnedPerLevel defaults,
-            // matching the order of the Add calls below.
-            string[][] presets =
-            {
-                new[] { "Style 1 - Light", "6", "16", "1", "2", "3", "8" },
-                new[] { "Style 2 - Heavy", "9", "10", "1", "4", "5", "16" },
-                new[] { "Style 3 - Nightmare", "13", "7", "2", "6", "8", "28" },
-            };
-
-            var entries = new List<LegacyEntry>
-            {
-                new LegacyEntry(GeneralSection, AutoSpawnKey, "true"),
-                new LegacyEntry("Pressure", "ScanInterval", "1"),
-                new LegacyEntry("Pressure", "EnemyScanRadius", "25"),
-                new LegacyEntry("Pressure", "CloseEnemyDistance", "8"),
-                new LegacyEntry("Safety", "LowHealthStopThreshold", "0.35"),
-                new LegacyEntry("Safety", "RecentDamageStopWindow", "4"),
-                new LegacyEntry("Anti Loop", "MinOriginalEngagedHostilesForSpawn", "1"),
-                new LegacyEntry("Anti Loop", "CooldownAfterModKillOnly", "8"),
-                new LegacyEntry("Anti Loop", "MaxSecondsWithoutOriginalKill", "30"),
-                new LegacyEntry("Anti Loop", "MaxModSpawnsPerOriginalEngaged", "2"),
-                new LegacyEntry("Candidates", "AllowEnvironmentFallbackCandidates", "false"),
-                new LegacyEntry("Spawn", "SpawnDistanceMin", "8"),
-                new LegacyEntry("Spawn", "SpawnDistanceMax", "60"),
-            };
-
-            foreach (string[] row in presets)
-            {
-                entries.Add(new LegacyEntry(row[0], "TargetPressure", row[1]));
-                entries.Add(new LegacyEntry(row[0], "SpawnCooldown", row[2]));
-                entries.Add(new LegacyEntry(row[0], "MaxSpawnPerWave", row[3]));
-                entries.Add(new LegacyEntry(row[0], "MaxModSpawnedAlive", row[4]));
-                entries.Add(new LegacyEntry(row[0], "MaxModSpawnedPerRoom", row[5]));
-                entries.Add(new LegacyEntry(row[0], "MaxModSpawnedPerLevel", row[6]));
-            }
-            return entries.ToArray();
-        }
-
-        private static readonly LegacyEntry[] LegacyEntries = BuildLegacyEntries();
 
         /// Returns whether the player's tuning values were ones the player chose, as opposed to
         /// the presets' own values.
@@ -99,13 +41,21 @@ namespace Branedor.Sulfur.DynamicPressure
                 return false;
             }
 
+            /// Runs at most once per user: the marker is gone afterwards.
+            // Nothing changes unless a backup exists, so a failed copy leaves the old file as it
+            // was.
             bool tuningCarried = false;
             bool save = config.SaveOnConfigSet;
             // Saving is held off so the many bind-and-remove steps result in one write at the end,
             // and is restored even if an entry throws.
+            // Stops each Value change from rewriting the file mid-migration. One Save at the end
+            // writes everything, and the finally restores the setting even on error.
             config.SaveOnConfigSet = false;
             try
             {
+                //  Read each old entry without keeping it: BepInEx rewrites the file
+                //  using the latest known definition, so a bound but unused entry
+                //  would still be written back out under exactly the same key.
                 foreach (LegacyEntry legacy in LegacyEntries)
                 {
                     var probe = config.Bind(legacy.Section, legacy.Key, AbsentValue, string.Empty);
@@ -121,10 +71,13 @@ namespace Branedor.Sulfur.DynamicPressure
                     {
                         // Only an explicit false is carried over; true or any other text leaves
                         // EnableMod as it is.
+                        // Only an explicit false carries over. True or any other text leaves
                         if (IsFalse(stored))
                         {
                             settings.EnableMod.Value = false;
                         }
+                        // Other old keys only feed the warning: one value off its 1.x default
+                        // marks the file as customised.
                         continue;
                     }
                     // Only the fact that a value differed is kept; the value itself survives only
@@ -133,6 +86,7 @@ namespace Branedor.Sulfur.DynamicPressure
                 }
 
                 // SaveOnConfigSet was switched off above, so nothing else writes the normalisation.
+                // Keeps the stored style within the range the current version accepts.
                 settings.Style.Value = Settings.ClampStyle(settings.Style.Value);
                 config.Save();
             }
@@ -141,6 +95,7 @@ namespace Branedor.Sulfur.DynamicPressure
                 config.SaveOnConfigSet = save;
             }
 
+            // Reports whether custom values were left behind, not whether a migration ran.
             log.LogInfo("Moved an older configuration onto the simplified settings. Backup: " + path + BackupSuffix);
             if (tuningCarried)
             {
@@ -153,11 +108,13 @@ namespace Branedor.Sulfur.DynamicPressure
         {
             try
             {
+                // A plain text search. A read error skips migration instead of failing startup.
                 return File.Exists(path) && File.ReadAllText(path).Contains(LegacyMarker);
             }
             catch (Exception) { return false; }
         }
 
+        //  Never written over an existing backup: that one may still be the user's own old file.
         private static bool TryBackup(string path, BepInEx.Logging.ManualLogSource log)
         {
             string backup = path + BackupSuffix;
@@ -181,6 +138,8 @@ namespace Branedor.Sulfur.DynamicPressure
             return string.Equals(value.Trim(), "false", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// Numbers match within 0.0001, so "0.350" equals "0.35" and "8.0" equals "8". Anything
+        /// else compares as trimmed text, ignoring case.
         private static bool SameValue(string stored, string expected)
         {
             double a, b;

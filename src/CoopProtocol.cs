@@ -31,7 +31,7 @@ namespace Branedor.Sulfur.DynamicPressure
             using (BinaryWriter writer = new BinaryWriter(stream))
             {
                 writer.Write(Version);
-                writer.Write((byte)CoopMessageKind.Spawn);
+                writer.Write((byte)CoopMessageKind.SpawnNotice);
                 writer.Write(notice.SpawnId);
                 writer.Write(notice.UnitId);
                 writer.Write(notice.Mutation);

@@ -7,14 +7,16 @@ namespace Branedor.Sulfur.DynamicPressure
     /// the level currently is, how much of its budget is unlocked, and what has been spent, and
     /// emits orders. It has no knowledge of Unity, units or the game.
     /// </summary>
-    internal sealed class Director
+    internal sealed partial class Director
     {
         // Intensity additions. A hit always registers as at least this, so single hits still
         // build pressure even when they remove little health.
+        // Intensity dynamics are not difficulty, so they stay out of the presets.
         private const float MinimumHitIntensity = 0.04f;
 
         /// <summary>
         /// Intensity lost per second while not holding; from 1 it takes 20 seconds to reach 0.
+        /// Once decay runs, a full meter empties in 1 / 0.05 = 20 s.
         /// </summary>
         private const float DecayPerSecond = 0.05f;
 
@@ -34,6 +36,10 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>
         /// Trickle checks are spaced by a random draw in this range of seconds, and the next check
         /// is scheduled even when nothing is sent.
+        /// While engaged, the meter holds for 15 s after the last hit before decaying.
+        /// At or below 25% health the meter is pinned to 1, and neither trickle nor surge is
+        /// issued.
+        /// Relax also ends once the route advances 2 rooms past where it began.
         /// </summary>
         private const float TrickleIntervalMin = 3f;
         private const float TrickleIntervalMax = 6f;
@@ -43,14 +49,18 @@ namespace Branedor.Sulfur.DynamicPressure
 
         // Detection and swarm reinforcements stop helping once the player has been away from
         // combat this long, and resume as soon as combat returns.
+        // How long sustained no-engagement gates reinforcements
         private const float EngagementGraceSeconds = 10f;
 
         // How much each build-up timeout without a peak shortens surge intervals and rests,
         // and the floor Pace never goes under.
+        // Each BuildUp that times out without a peak shortens the next surge
+        // interval and Relax by this step, down to MinimumPace. Reset on peak.
         private const float PaceStepPerTimeout = 0.15f;
         /// <summary>
         /// With a step of 0.15, four timeouts in a row give 0.4, so this floor applies from the
         /// fourth timeout on.
+        /// Pace is 1 - 0.15 * timeouts: 0.85, 0.70, 0.55, then held at 0.5 from the fourth timeout.
         /// </summary>
         private const float MinimumPace = 0.5f;
 
@@ -58,6 +68,7 @@ namespace Branedor.Sulfur.DynamicPressure
         /// Trickle may spend at most this share of the unlocked budget; the remainder is left to
         /// surges. Example: 100 unlocked and 60 spent leaves 10 for trickle.
         /// </summary>
+        // Share of the unlocked budget the trickle may spend in total
         private const float TrickleShareOfUnlocked = 0.7f;
 
         /// <summary>
@@ -75,6 +86,7 @@ namespace Branedor.Sulfur.DynamicPressure
         private float _nextSurgeAt;
         private float _surgeFireAt;
         private bool _surgeWarned;
+        // Budget committed to the pending surge: no trickle may spend it.
         private float _surgeReserved;
 
         // Whether the player has been engaged during the current build-up. Build-up time only
@@ -82,6 +94,7 @@ namespace Branedor.Sulfur.DynamicPressure
         private bool _sawEngagementThisBuildUp;
 
         // Set the first time the player is seen fighting. Nothing is sent before this.
+        // Engage gates spawning, and a fresh level begins disengaged.
         private bool _hasEngaged;
 
         /// <summary>
@@ -97,6 +110,7 @@ namespace Branedor.Sulfur.DynamicPressure
         /// Only grows during a level, so moving back along the route never takes back unlocked
         /// budget.
         /// </summary>
+        // Never retreats: progress and unlocks are one-way markers.
         private int _highestRoute;
 
         public DirectorPhase Phase { get; private set; }
@@ -126,6 +140,8 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>Living mod-spawned threat at or above this stops further sends.</summary>
         public float AliveCap
         {
+            // A default calibration and Light make Tick usable before the first real StartLevel.
+            // With no spawnable rooms, TotalBudget is 0.
             get
             {
                 // The floor keeps small rooms from getting a cap near zero; the Reinforcement
@@ -136,11 +152,17 @@ namespace Branedor.Sulfur.DynamicPressure
             }
         }
 
+        /// <summary>1.0 normally; shrinks as quiet phases time out repeatedly.</summary>
+        /// Example: RoomThreat 10 on Heavy (1.5) with Reinforcement 1 gives a target of 15.
+        /// Example: RoomThreat 5 on Heavy gives max(10, 5 * 1.2 = 6) = 10. The floor keeps small
+        /// levels from capping too low.
         /// <summary>The portion of the level's budget that main-path progress has unlocked so far.</summary>
         public float UnlockedBudget
         {
             get
             {
+                // Example: RouteRooms 5 and highest route 2 give progress 0.5. On Light that is
+                // 0.25 + 0.75 * 0.5 = 0.625 of TotalBudget.
                 // With one route room or none there is nothing to advance through, so the whole
                 // budget counts as unlocked.
                 float progress = _level.RouteRooms <= 1
@@ -176,6 +198,7 @@ namespace Branedor.Sulfur.DynamicPressure
             if (preset == null) { throw new ArgumentNullException("preset"); }
             // Negative, NaN or infinite calibration values become 0, so budgets and caps can never
             // go negative.
+            // Negative, NaN or infinite calibration values become 0, so budgets never go negative.
             level.PackBudget = NonNegative(level.PackBudget);
             level.PackDensity = NonNegative(level.PackDensity);
             level.AverageUnitCost = NonNegative(level.AverageUnitCost);
@@ -191,9 +214,11 @@ namespace Branedor.Sulfur.DynamicPressure
             // reinforcements are not wanted.
             _secondsSinceHit = float.MaxValue;
             _secondsSinceEngaged = float.MaxValue;
+            // The surge timer is armed only by the first engagement in Tick.
             _nextTrickleAt = 0f;
             // No surge is scheduled before the first engagement; the first one is set when the
             // player first engages.
+            // Reinforcements wait for the first contact.
             _nextSurgeAt = float.MaxValue;
             _surgeFireAt = 0f;
             _surgeWarned = false;
@@ -209,9 +234,16 @@ namespace Branedor.Sulfur.DynamicPressure
         /// Records a felt hit, as the fraction of maximum health it removed. Generic source:
         /// it does not need to come from an enemy. Periodic damage counts only what it removed;
         /// other hits count at least <see cref="MinimumHitIntensity"/>.
+        /// <summary>One swing of the meter; ignored unless positive. Pass periodic: true for a
+        /// drain tick (poison/acid) that should resolve over repeated ticks instead of the
+        /// per-hit minimum floor, so a player tanking periodic damage is not instantly pinned.</summary>
         /// </summary>
         public void ReportPlayerHit(float lostHealthFraction, bool periodic = false)
         {
+            // Below the floor it still resets the decay window, so a long grind
+            // between weak pokes cannot drain the meter.
+            // A non-periodic hit counts at least 0.04, so a 1% hit adds 4%. A periodic tick adds
+            // only its own fraction.
             // Zero, negative and NaN losses are ignored, so healing or bad readings never reduce
             // intensity or reset the hold timer.
             if (lostHealthFraction <= 0f || float.IsNaN(lostHealthFraction)) { return; }
@@ -233,6 +265,8 @@ namespace Branedor.Sulfur.DynamicPressure
             ApplyStyle(preset, tuning);
         }
 
+        /// The shared tail of StartLevel/ChangeStyle: derives TotalBudget from the
+        /// tuning, so StartLevel must set _level first (it does).
         private void ApplyStyle(PressurePreset preset, DirectorTuning tuning)
         {
             _preset = preset;
@@ -243,6 +277,8 @@ namespace Branedor.Sulfur.DynamicPressure
                 Reinforcement = PositiveOrOne(tuning.Reinforcement),
                 Rest = PositiveOrOne(tuning.Rest)
             };
+            // Example: on Light with LevelThreat 40 and AverageUnitCost 3, this is max(4 * 3 = 12,
+            // 40 * 0.25 = 10) = 12, times Reinforcement.
             // The larger of a unit-count floor and a share of the level's own threat. Example: 3
             // units at cost 2 against 20% of 40 gives max(6, 8) = 8 before tuning.
             TotalBudget = Math.Max(
@@ -251,242 +287,18 @@ namespace Branedor.Sulfur.DynamicPressure
         }
 
         /// <summary>Records what a successful spawn actually cost. Failed spawns must not call this.</summary>
+        /// <summary>Only units the director added.</summary>
         public void ReportSpent(float cost)
         {
             // Zero and negative costs are ignored, so spent threat only ever increases.
             if (cost > 0f) { SpentThreat += cost; }
         }
 
-        public DirectorOrders Tick(DirectorInput input)
-        {
-            DirectorOrders orders = new DirectorOrders();
-            // A negative or non-finite delta counts as no time, so timers never run backwards.
-            float delta = NonNegative(input.DeltaSeconds);
-
-            UpdateIntensity(input, delta);
-            // Route progress is recorded even on turns where spawning is not allowed, so unlocking
-            // is not lost.
-            _highestRoute = Math.Max(_highestRoute, input.RouteRoomIndex);
-
-            if (!input.SpawningAllowed)
-            {
-                // Invalid or not-yet-ready room: no phase progress, no sends, and any pending
-                // surge is cancelled.
-                _surgeWarned = false;
-                // Dropping the reservation returns its budget at once; the surge schedule itself
-                // is left as it was.
-                _surgeReserved = 0f;
-                return orders;
-            }
-
-            // Phases move only while spawning is allowed, so waiting in an invalid room does not
-            // use up rest or build-up time.
-            AdvancePhase(delta);
-
-            // Stays at MaxValue until the first engagement, so the grace window cannot open before
-            // combat.
-            _secondsSinceEngaged = input.Engaged ? 0f
-                : _secondsSinceEngaged < float.MaxValue ? _secondsSinceEngaged + delta
-                : float.MaxValue;
-
-            if (input.Engaged)
-            {
-                _sawEngagementThisBuildUp = true;
-
-                if (!_hasEngaged)
-                {
-                    _hasEngaged = true;
-                    // The first surge timer starts at first contact rather than at level start.
-                    ScheduleNextSurge(input.Now);
-                }
-            }
-
-            if (!_hasEngaged) { return orders; }
-
-            // Surges are handled before trickle so that a surge firing this tick can block
-            // trickle.
-            IssueSurge(input, ref orders);
-
-            // A surge in flight satisfies the level for now; trickle otherwise keeps it stocked.
-            if (orders.SurgeBudget <= 0f && WantsReinforcements(input))
-            {
-                IssueTrickle(input, ref orders);
-            }
-
-            return orders;
-        }
-
-        private void UpdateIntensity(DirectorInput input, float delta)
-        {
-            // Guarded so the "never hit" marker does not overflow into a real value.
-            if (_secondsSinceHit < float.MaxValue) { _secondsSinceHit += delta; }
-
-            // A critical player keeps the level hot regardless of anything else.
-            if (input.PlayerHealthFraction <= CriticalHealthFraction)
-            {
-                Intensity = 1f;
-                return;
-            }
-
-            // Intensity stays put only while the player is fighting and was hit recently; out of
-            // combat it always decays.
-            bool holding = input.Engaged && _secondsSinceHit <= DecayHoldAfterHitSeconds;
-            if (!holding)
-            {
-                Intensity = Clamp01(Intensity - DecayPerSecond * delta);
-            }
-        }
-
-        private void AdvancePhase(float delta)
-        {
-            // Build-up time runs only after combat in the current build-up; every other phase
-            // times out whatever happens.
-            if (Phase != DirectorPhase.BuildUp || _sawEngagementThisBuildUp)
-            {
-                _phaseElapsed += delta;
-            }
-
-            switch (Phase)
-            {
-                case DirectorPhase.BuildUp:
-                    if (Intensity >= _preset.PeakIntensity)
-                    {
-                        // Reaching a real peak clears the timeout count, so Pace returns to 1.
-                        _timeoutsWithoutPeak = 0;
-                        Enter(DirectorPhase.Sustain);
-                    }
-                    else if (_phaseElapsed >= _preset.BuildUpTimeoutSeconds)
-                    {
-                        _timeoutsWithoutPeak += 1;
-                        Enter(DirectorPhase.Sustain);
-                    }
-                    break;
-
-                case DirectorPhase.Sustain:
-                    // A peak reached during Sustain also counts, even after a build-up that timed
-                    // out.
-                    if (Intensity >= _preset.PeakIntensity) { _timeoutsWithoutPeak = 0; }
-                    if (_phaseElapsed >= SustainSeconds) { Enter(DirectorPhase.Fade); }
-                    break;
-
-                case DirectorPhase.Fade:
-                    if (Intensity < _preset.FadeExitIntensity
-                        || _phaseElapsed >= _preset.FadeMaxSeconds * _tuning.Rest)
-                    {
-                        _relaxStartRoom = _highestRoute;
-                        Enter(DirectorPhase.Relax);
-                    }
-                    break;
-
-                case DirectorPhase.Relax:
-                    // Pace shortens Relax as well, so a level that keeps timing out gets shorter
-                    // rests.
-                    if (_phaseElapsed >= _preset.RelaxSeconds * _tuning.Rest * Pace
-                        || _highestRoute >= _relaxStartRoom + RelaxEndsAfterRooms)
-                    {
-                        Enter(DirectorPhase.BuildUp);
-                    }
-                    break;
-            }
-        }
-
-        private void Enter(DirectorPhase phase)
-        {
-            Phase = phase;
-            _phaseElapsed = 0f;
-            // Each build-up needs its own engagement before its timer starts.
-            if (phase == DirectorPhase.BuildUp) { _sawEngagementThisBuildUp = false; }
-        }
-
-        private float AvailableBudget
-        {
-            // Budget reserved for an announced surge is kept away from trickle until the surge
-            // fires or is cancelled.
-            get { return Math.Max(0f, RemainingBudget - _surgeReserved); }
-        }
-
-        private bool IsAddingPhase
-        {
-            get { return Phase == DirectorPhase.BuildUp || Phase == DirectorPhase.Sustain; }
-        }
-
-        private bool WantsReinforcements(DirectorInput input)
-        {
-            return input.PlayerHealthFraction > CriticalHealthFraction
-                && _secondsSinceEngaged <= EngagementGraceSeconds;
-        }
-
-        private void IssueTrickle(DirectorInput input, ref DirectorOrders orders)
-        {
-            // Trickle runs only in BuildUp and Sustain; Fade and Relax never add units.
-            if (!IsAddingPhase || input.Now < _nextTrickleAt) { return; }
-
-            _nextTrickleAt = input.Now + _randomRange(TrickleIntervalMin, TrickleIntervalMax);
-
-            if (input.ModAliveCost >= AliveCap) { return; }
-
-            float deficit = TargetThreat - input.WeightedThreat;
-            if (deficit <= 0f) { return; }
-
-            // Trickle may only use a share of what route progress has unlocked so far.
-            float unlockedRemaining = Math.Max(0f, UnlockedBudget * TrickleShareOfUnlocked - SpentThreat);
-            // Sends the smallest of the threat deficit, the trickle share and the budget left
-            // after any surge reservation.
-            orders.TrickleBudget = Math.Min(deficit, Math.Min(unlockedRemaining, AvailableBudget));
-        }
-
-        private void IssueSurge(DirectorInput input, ref DirectorOrders orders)
-        {
-            // While a surge is announced no new surge can be started; once it is due it fires or
-            // is dropped.
-            if (_surgeWarned)
-            {
-                if (input.Now >= _surgeFireAt)
-                {
-                    _surgeWarned = false;
-
-                    // A surge that comes due while the player is critical is dropped.
-                    if (input.PlayerHealthFraction > CriticalHealthFraction)
-                    {
-                        // Capped by the current remaining budget, which trickle or other spending
-                        // may have lowered since the warning.
-                        orders.SurgeBudget = Math.Min(_surgeReserved, RemainingBudget);
-                    }
-                    _surgeReserved = 0f;
-                    // The next surge is scheduled whether this one was sent or dropped.
-                    ScheduleNextSurge(input.Now);
-                }
-                return;
-            }
-
-            // A surge is at most one pack and at most what is still available.
-            float reservedBudget = Math.Min(_level.PackBudget, AvailableBudget);
-            // Surges are announced only in BuildUp; trickle is the only thing that adds during
-            // Sustain.
-            bool canWarn = Phase == DirectorPhase.BuildUp
-                && WantsReinforcements(input)
-                && input.Now >= _nextSurgeAt
-                && reservedBudget > 0f
-                && input.ModAliveCost < AliveCap;
-
-            if (!canWarn) { return; }
-
-            _surgeWarned = true;
-            _surgeReserved = reservedBudget;
-            _surgeFireAt = input.Now + SurgeWarningSeconds;
-            orders.SurgeWarning = true;
-        }
-
-        private void ScheduleNextSurge(float now)
-        {
-            // Example: a 60-90 second interval at Pace 0.7 comes out as 42-63 seconds.
-            _nextSurgeAt = now + _randomRange(_preset.SurgeIntervalMin, _preset.SurgeIntervalMax) * Pace;
-        }
-
         private DirectorTuning _tuning = DirectorTuning.Neutral;
 
         /// <summary>
         /// Used for multipliers: anything that is not a positive finite number means "unchanged".
+        /// Tuning multipliers must be positive and finite. Anything else means neutral.
         /// </summary>
         private static float PositiveOrOne(float value)
         {

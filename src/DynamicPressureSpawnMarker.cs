@@ -7,9 +7,11 @@ namespace Branedor.Sulfur.DynamicPressure
     /// <summary>
     /// Diagnostic tag carried by every Dynamic Pressure NPC, so that other code
     /// can recognise and label these spawns.
+    /// Attached to each unit the director spawns, recording what, where, when and why.
     /// </summary>
     public sealed class DynamicPressureSpawnMarker : MonoBehaviour
     {
+        /// Filled in when the unit is spawned.
         public UnitSO sourceUnitSo;
         public float spawnTime;
         public Vector3 spawnPosition;
@@ -22,6 +24,7 @@ namespace Branedor.Sulfur.DynamicPressure
         public int waveId;
         /// <summary>
         /// -1 marks that no target time has been recorded.
+        /// -1 until the unit first picks a target.
         /// </summary>
         public float firstTargetTime = -1f;
     }

@@ -3,6 +3,7 @@ namespace Branedor.Sulfur.DynamicPressure
     /// <summary>
     /// Per-level baseline every budget/threat/alive-cap reading is scaled against, so the
     /// same presets behave correctly on a small level and a large one.
+    /// Threat figures for one level, as a level author would want to read them.
     /// </summary>
     internal struct LevelCalibration
     {
@@ -22,6 +23,7 @@ namespace Branedor.Sulfur.DynamicPressure
         public float AverageUnitCost;
 
         /// <summary>Expected threat over the whole level: density rolls per room times the budget each rolled pack is worth.</summary>
+        /// The rounded-up number of packs across the spawnable rooms, times the pack budget.
         public float LevelThreat
         {
             get
@@ -29,12 +31,17 @@ namespace Branedor.Sulfur.DynamicPressure
                 // No spawnable rooms means no threat. TotalBudget then rests on
                 // MinimumUnitsPerLevel alone, and RoomThreat's Max(1, …) avoids dividing by zero.
                 if (SpawnableRooms <= 0) return 0f;
+                // Packs round up, e.g. 5 rooms at density 0.3 gives ceiling(1.5) = 2 packs, times
+                // a pack budget of 3 gives 6.
                 // Rounds up to whole packs. Example: 7 rooms * 0.5 density = 3.5, so 4 packs; with
                 // PackBudget 5, that is 20.
                 return (float)System.Math.Ceiling(SpawnableRooms * PackDensity) * PackBudget;
             }
         }
 
+        /// The same figure expressed per room.
+        // The divisor is at least 1, though LevelThreat is already 0 when there are no
+        // spawnable rooms.
         /// <summary>LevelThreat per spawnable room.</summary>
         public float RoomThreat => LevelThreat / System.Math.Max(1, SpawnableRooms);
     }

@@ -6,16 +6,19 @@ namespace Branedor.Sulfur.DynamicPressure
     /// as an argument and runs identically on any of them. Values form the
     /// Light/Heavy/Nightmare table.
     /// </summary>
-    internal sealed class PressurePreset
+    internal sealed partial class PressurePreset
     {
         // Budget release: InitialUnlockedFraction is the share of the level budget
         // unlocked before any route progress, LevelBudgetFraction the level total as
         // a share of the threat the level's rolled packs are worth. The trickle may
         // spend at most 70% of the unlocked budget.
+        // Steady-state control
         public float PeakIntensity;
         /// <summary>
         /// The share of TotalBudget unlocked before any route progress. It grows linearly to 1 at
         /// the last route room.
+        /// Light, Heavy and Nightmare rise in step on most fields while the fade and relax times
+        /// shrink, e.g. RelaxSeconds runs 45, 24, 12.
         /// </summary>
         public float InitialUnlockedFraction;
         /// <summary>
@@ -28,6 +31,7 @@ namespace Branedor.Sulfur.DynamicPressure
         /// Counts only time after engagement within the current BuildUp.
         /// </summary>
         public float BuildUpTimeoutSeconds;
+        // The per-level budget's shape and the caps that keep it from flooding.
         public float TargetThreatPerRoom;
         public float LevelBudgetFraction;
         /// <summary>
@@ -43,6 +47,7 @@ namespace Branedor.Sulfur.DynamicPressure
         public float SurgeIntervalMin;
         /// <summary>
         /// Seconds before Pace scaling. Min must not exceed Max for the random range.
+        /// Each preset keeps Min below Max.
         /// </summary>
         public float SurgeIntervalMax;
         // Mutations
@@ -57,6 +62,7 @@ namespace Branedor.Sulfur.DynamicPressure
 
         /// <summary>
         /// Any unlisted style falls back to Light.
+        /// Any unlisted style value falls back to Light.
         /// </summary>
         public static PressurePreset For(PressureStyle style)
         {
@@ -67,76 +73,5 @@ namespace Branedor.Sulfur.DynamicPressure
                 default: return Light;
             }
         }
-
-        /// <summary>
-        /// Shared instances are returned by reference, so changing a field affects every director
-        /// using that style.
-        /// </summary>
-        private static readonly PressurePreset Light = new PressurePreset
-        {
-            PeakIntensity = 0.50f,
-            InitialUnlockedFraction = 0.25f,
-            FadeExitIntensity = 0.25f,
-            FadeMaxSeconds = 30f,
-            RelaxSeconds = 45f,
-            BuildUpTimeoutSeconds = 40f,
-            TargetThreatPerRoom = 1.00f,
-            LevelBudgetFraction = 0.25f,
-            MinimumUnitsPerLevel = 4,
-            AliveCapPerRoom = 0.8f,
-            AliveCapFloor = 6f,
-            SurgeIntervalMin = 150f,
-            SurgeIntervalMax = 210f,
-            MutationChance = 0f,
-            MutationsOnlyLate = true,
-            AllowTanks = false,
-            TanksOnlyLate = true
-        };
-
-        private static readonly PressurePreset Heavy = new PressurePreset
-        {
-            PeakIntensity = 0.65f,
-            InitialUnlockedFraction = 0.32f,
-            FadeExitIntensity = 0.32f,
-            FadeMaxSeconds = 20f,
-            RelaxSeconds = 24f,
-            BuildUpTimeoutSeconds = 60f,
-            TargetThreatPerRoom = 1.50f,
-            LevelBudgetFraction = 0.50f,
-            MinimumUnitsPerLevel = 7,
-            AliveCapPerRoom = 1.2f,
-            AliveCapFloor = 10f,
-            SurgeIntervalMin = 100f,
-            SurgeIntervalMax = 150f,
-            MutationChance = 0.15f,
-            MutationsOnlyLate = true,
-            AllowTanks = true,
-            TanksOnlyLate = true
-        };
-
-        /// <summary>
-        /// Example: on 8 rooms of RoomThreat 5, Nightmare targets 5 * 2.2 = 11 threat per room and
-        /// caps alive cost at max(14, 10) = 14.
-        /// </summary>
-        private static readonly PressurePreset Nightmare = new PressurePreset
-        {
-            PeakIntensity = 0.80f,
-            InitialUnlockedFraction = 0.40f,
-            FadeExitIntensity = 0.40f,
-            FadeMaxSeconds = 12f,
-            RelaxSeconds = 12f,
-            BuildUpTimeoutSeconds = 90f,
-            TargetThreatPerRoom = 2.20f,
-            LevelBudgetFraction = 0.80f,
-            MinimumUnitsPerLevel = 11,
-            AliveCapPerRoom = 2f,
-            AliveCapFloor = 14f,
-            SurgeIntervalMin = 60f,
-            SurgeIntervalMax = 100f,
-            MutationChance = 0.30f,
-            MutationsOnlyLate = false,
-            AllowTanks = true,
-            TanksOnlyLate = false
-        };
     }
 }
