@@ -138,7 +138,11 @@ namespace DynamicPressure.Example
         {
             Npc victim = _game.aliveNpcs.Where(n => n.room == _game.player.room && n.unitSO.IsHostileTo(FactionIds.Player))
                 .OrderByDescending(n => n.target == _game.player).FirstOrDefault();
-            if (victim == null) throw new InvalidOperationException("no enemy in this room");
+            if (victim == null)
+            {
+                Console.WriteLine("no enemy in this room");
+                return;
+            }
             victim.TakeDamage(victim.Health, new DamageSourceData { sourceUnit = _game.player });
             Console.WriteLine("killed " + victim.unitSO.name);
         }

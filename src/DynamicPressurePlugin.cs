@@ -452,12 +452,10 @@ namespace Branedor.Sulfur.DynamicPressure
                 Logger.LogInfo("Combat data can be exported only while paused or in the hub.");
                 return;
             }
-            if (!_recorder.HasRecordedData)
-            {
-                Logger.LogInfo("Nothing to export: no combat data has been recorded. Turn on RecordCombatData and play a run first.");
-                return;
-            }
+            // TryExport flushes the open session first, so its lines count as recorded data.
             if (_recorder.TryExport(out string path)) Logger.LogInfo("Combat data exported to " + path);
+            else if (!_recorder.HasRecordedData)
+                Logger.LogInfo("Nothing to export: no combat data has been recorded. Turn on RecordCombatData and play a run first.");
         }
 
         // The debug overlay
