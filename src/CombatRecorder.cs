@@ -48,13 +48,13 @@ namespace Branedor.Sulfur.DynamicPressure
         private readonly ManualLogSource _log;
         private readonly Func<DateTime> _now;
         private readonly List<string> _buffer = new List<string>();
+        /// Changes after a failed flush and returns to FlushAtLines after a successful one.
         private int _flushAtLines = FlushAtLines;
         private string _sessionPath;
         private long _sessionBytes;
         private bool _stopped;      //  tripped a limit; nothing more is recorded
         private bool _unavailable;  //  the folder couldn't be created
         private int _flushFailures;
-/// Changes after a failed flush and returns to FlushAtLines after a successful one.
 
         public CombatRecorder(string directory, ManualLogSource log, Func<DateTime> now = null)
         {

@@ -29,6 +29,7 @@ namespace Branedor.Sulfur.DynamicPressure
         /// </summary>
         private const string AbsentValue = "__dynamic_pressure_absent__";
 
+        /// Runs at most once per user: the marker is gone afterwards.
         /// Returns whether the player's tuning values were ones the player chose, as opposed to
         /// the presets' own values.
         public static bool Run(BepInEx.Configuration.ConfigFile config, Settings settings, BepInEx.Logging.ManualLogSource log)
@@ -41,7 +42,6 @@ namespace Branedor.Sulfur.DynamicPressure
                 return false;
             }
 
-            /// Runs at most once per user: the marker is gone afterwards.
             // Nothing changes unless a backup exists, so a failed copy leaves the old file as it
             // was.
             bool tuningCarried = false;
