@@ -48,7 +48,7 @@ namespace Branedor.Sulfur.DynamicPressure
         private Level _level;
         private LevelCalibration _calibration;
         private int _waveId;
-        private int _warnedWave;
+        private DirectorInput _threat;
         private DirectorPhase _loggedPhase;
         private SpawnBlockReason _frameReason;
         private SpawnBlockReason _spawnStop;
@@ -126,6 +126,7 @@ namespace Branedor.Sulfur.DynamicPressure
             _coop.Tick();
 
             _frameReason = FindBlockReason(gm);
+            _threat = ThreatNow(gm);
             // A client's own director stays off: the host's adds the enemies.
             if (_coop.Role != CoopRole.Client) RunDirector(gm);
             LogBlockReason();
@@ -174,7 +175,6 @@ namespace Branedor.Sulfur.DynamicPressure
             };
             _director.StartLevel(_calibration, preset, _settings.Tuning);
             _waveId = 0;
-            _warnedWave = 0;
             _spawnStop = SpawnBlockReason.None;
             _loggedPhase = _director.Phase;
             _seenUnits.Clear();
@@ -242,7 +242,7 @@ namespace Branedor.Sulfur.DynamicPressure
 
         private void RunDirector(GameManager gm)
         {
-            DirectorInput input = ThreatNow(gm);
+            DirectorInput input = _threat;
             input.Now = Time.time;
             input.DeltaSeconds = Time.deltaTime;
             input.SpawningAllowed = _frameReason == SpawnBlockReason.None;
@@ -261,12 +261,12 @@ namespace Branedor.Sulfur.DynamicPressure
             }
             if (orders.SurgeWarning)
             {
-                _warnedWave = ++_waveId;
-                if (log) Logger.LogInfo("Surge warning: wave " + _warnedWave + " arrives shortly.");
-                _recorder.Record("surgeWarning", Time.time, "wave", _warnedWave);
+                _waveId++;
+                if (log) Logger.LogInfo("Surge warning: wave " + _waveId + " arrives shortly.");
+                _recorder.Record("surgeWarning", Time.time, "wave", _waveId);
             }
             if (orders.TrickleBudget > 0f) Spend(gm, orders.TrickleBudget, "Trickle", 0);
-            if (orders.SurgeBudget > 0f) Spend(gm, orders.SurgeBudget, "Surge", _warnedWave);
+            if (orders.SurgeBudget > 0f) Spend(gm, orders.SurgeBudget, "Surge", _waveId);
         }
 
         /// <summary>Spends a budget on eligible units that fit what is left, each at a fair spawn point.</summary>
@@ -482,8 +482,7 @@ namespace Branedor.Sulfur.DynamicPressure
             yield return L("intensity", "Intensity") + " " + V(F(_director.Intensity)) + "  " + L("pace", "Pace") + " " + V(F(_director.Pace));
             yield return L("budget", "Budget spent / unlocked") + " " + OverlayPalette.Budget((int)_director.SpentThreat, (int)_director.UnlockedBudget)
                 + "  " + L("total", "Total") + " " + V(F(_director.TotalBudget));
-            GameManager gm = GameManager.Instance;
-            DirectorInput now = ThreatNow(gm);
+            DirectorInput now = _threat;
             yield return L("threat", "Target / weighted threat") + " " + V(F(_director.TargetThreat)) + " / " + V(F(now.WeightedThreat));
             yield return L("alive", "Mod alive cost / cap") + " " + OverlayPalette.Budget((int)now.ModAliveCost, (int)_director.AliveCap);
             yield return L("engaged", "Engaged") + " " + OverlayPalette.Flag(now.Engaged, false);
@@ -502,6 +501,7 @@ namespace Branedor.Sulfur.DynamicPressure
         }
 
         /// <summary>
+        /// Counted once a frame, for the director and the overlay alike.
         /// Engaged: a living hostile unit targets the player. WeightedThreat: the summed cost of
         /// those units. ModAliveCost: the summed cost of living units with a marker.
         /// </summary>
