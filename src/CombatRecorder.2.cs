@@ -16,8 +16,10 @@ namespace Branedor.Sulfur.DynamicPressure
     internal sealed partial class CombatRecorder
     {
 
+        /// <summary>
         /// Joins the newest sessions into one file, oldest first.
         /// Packages the latest sessions into one file named after when it was made.
+        /// </summary>
         public bool TryExport(out string exportPath)
         {
             exportPath = null;
@@ -93,7 +95,9 @@ namespace Branedor.Sulfur.DynamicPressure
             return true;
         }
 
+        /// <summary>
         /// Drops every buffered line and stays stopped until Stop resets the flag.
+        /// </summary>
         private void Silence(string reason)
         {
             _buffer.Clear();
@@ -212,8 +216,10 @@ namespace Branedor.Sulfur.DynamicPressure
             catch (Exception) { }
         }
 
+        /// <summary>
         /// Writes one JSON value. Check order matters: a string and an IDictionary are both
         /// IEnumerable and would otherwise come out as arrays.
+        /// </summary>
         internal static void AppendValue(StringBuilder line, object value)
         {
             if (value == null)

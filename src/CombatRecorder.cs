@@ -48,7 +48,9 @@ namespace Branedor.Sulfur.DynamicPressure
         private readonly ManualLogSource _log;
         private readonly Func<DateTime> _now;
         private readonly List<string> _buffer = new List<string>();
+        /// <summary>
         /// Changes after a failed flush and returns to FlushAtLines after a successful one.
+        /// </summary>
         private int _flushAtLines = FlushAtLines;
         private string _sessionPath;
         private long _sessionBytes;
@@ -192,14 +194,14 @@ namespace Branedor.Sulfur.DynamicPressure
             foreach (string line in _buffer)
             {
                 // One extra byte for the '\n' separator, so a 9-byte line costs 10.
+                // The extra byte is the newline written after each line.
                 long bytes = Encoding.UTF8.GetByteCount(line) + 1;
                 // Lines are taken in order and stop at the first that doesn't fit. A later,
                 // shorter event is never squeezed in past a skipped one.
+                // Lines are taken in order and stop at the first one that would exceed 5 MiB, so a
+                // session file is never cut mid-line.
                 if (_sessionBytes + chunkBytes + bytes > MaxSessionBytes)
                 {
-                    // The extra byte is the newline written after each line.
-                    // Lines are taken in order and stop at the first one that would exceed 5 MiB, so a
-                    // session file is never cut mid-line.
                     overflowing = true;
                     break;
                 }

@@ -29,21 +29,23 @@ namespace Branedor.Sulfur.DynamicPressure
         /// </summary>
         private const string AbsentValue = "__dynamic_pressure_absent__";
 
+        /// <summary>
         /// Runs at most once per user: the marker is gone afterwards.
         /// Returns whether the player's tuning values were ones the player chose, as opposed to
         /// the presets' own values.
+        /// </summary>
         public static bool Run(BepInEx.Configuration.ConfigFile config, Settings settings, BepInEx.Logging.ManualLogSource log)
         {
             string path = config.ConfigFilePath;
             // No backup means no rewrite; the old file stays as it was and nothing counts as
             // carried.
+            // Nothing changes unless a backup exists, so a failed copy leaves the old file as it
+            // was.
             if (!NeedsMigration(path) || !TryBackup(path, log))
             {
                 return false;
             }
 
-            // Nothing changes unless a backup exists, so a failed copy leaves the old file as it
-            // was.
             bool tuningCarried = false;
             bool save = config.SaveOnConfigSet;
             // Saving is held off so the many bind-and-remove steps result in one write at the end,
@@ -72,21 +74,22 @@ namespace Branedor.Sulfur.DynamicPressure
                         // Only an explicit false is carried over; true or any other text leaves
                         // EnableMod as it is.
                         // Only an explicit false carries over. True or any other text leaves
+                        // EnableMod as it is.
                         if (IsFalse(stored))
                         {
                             settings.EnableMod.Value = false;
                         }
-                        // Other old keys only feed the warning: one value off its 1.x default
-                        // marks the file as customised.
                         continue;
                     }
+                    // Other old keys only feed the warning: one value off its 1.x default
+                    // marks the file as customised.
                     // Only the fact that a value differed is kept; the value itself survives only
                     // in the backup.
                     tuningCarried |= !SameValue(stored, legacy.Default);
                 }
 
-                // SaveOnConfigSet was switched off above, so nothing else writes the normalisation.
                 // Keeps the stored style within the range the current version accepts.
+                // SaveOnConfigSet was switched off above, so nothing else writes the normalisation.
                 settings.Style.Value = Settings.ClampStyle(settings.Style.Value);
                 config.Save();
             }
@@ -95,12 +98,12 @@ namespace Branedor.Sulfur.DynamicPressure
                 config.SaveOnConfigSet = save;
             }
 
-            // Reports whether custom values were left behind, not whether a migration ran.
             log.LogInfo("Moved an older configuration onto the simplified settings. Backup: " + path + BackupSuffix);
             if (tuningCarried)
             {
                 log.LogWarning("Custom tuning values from the older version no longer apply. They are kept in the backup file.");
             }
+            // Reports whether custom values were left behind, not whether a migration ran.
             return tuningCarried;
         }
 
@@ -138,8 +141,10 @@ namespace Branedor.Sulfur.DynamicPressure
             return string.Equals(value.Trim(), "false", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
         /// Numbers match within 0.0001, so "0.350" equals "0.35" and "8.0" equals "8". Anything
         /// else compares as trimmed text, ignoring case.
+        /// </summary>
         private static bool SameValue(string stored, string expected)
         {
             double a, b;

@@ -20,15 +20,25 @@ namespace Branedor.Sulfur.DynamicPressure
         /// </summary>
         private const float DecayPerSecond = 0.05f;
 
+        /// <summary>
+        /// While engaged, the meter holds for 15 s after the last hit before decaying.
+        /// </summary>
         // How long intensity stops decaying after the player takes a hit.
         private const float DecayHoldAfterHitSeconds = 15f;
 
+        /// <summary>
+        /// At or below 25% health the meter is pinned to 1, and neither trickle nor surge is
+        /// issued.
+        /// </summary>
         // At or below this the player is close enough to death that the director only holds.
         private const float CriticalHealthFraction = 0.25f;
 
         // How long Sustain lasts before easing into Fade.
         private const float SustainSeconds = 4f;
 
+        /// <summary>
+        /// Relax also ends once the route advances 2 rooms past where it began.
+        /// </summary>
         // Relax ends once the player has taken this many rooms more than when it began, which
         // guarantees at least that much calm between peaks.
         private const int RelaxEndsAfterRooms = 2;
@@ -36,10 +46,6 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>
         /// Trickle checks are spaced by a random draw in this range of seconds, and the next check
         /// is scheduled even when nothing is sent.
-        /// While engaged, the meter holds for 15 s after the last hit before decaying.
-        /// At or below 25% health the meter is pinned to 1, and neither trickle nor surge is
-        /// issued.
-        /// Relax also ends once the route advances 2 rooms past where it began.
         /// </summary>
         private const float TrickleIntervalMin = 3f;
         private const float TrickleIntervalMax = 6f;
@@ -131,17 +137,23 @@ namespace Branedor.Sulfur.DynamicPressure
         /// 1.0 when the player is keeping up, smaller while build-up keeps timing out without
         /// a climax. Surge intervals and rest periods are scaled by this, so under-pacing shows
         /// up as more frequent reinforcement rather than a change in the hostile caps.
+        /// 1.0 normally; shrinks as quiet phases time out repeatedly.
         /// </summary>
         public float Pace { get { return Math.Max(MinimumPace, 1f - PaceStepPerTimeout * _timeoutsWithoutPeak); } }
 
-        /// <summary>The steady-state threat the level wants in the air.</summary>
+        /// <summary>
+        /// The steady-state threat the level wants in the air.
+        /// Example: RoomThreat 10 on Heavy (1.5) with Reinforcement 1 gives a target of 15.
+        /// </summary>
         public float TargetThreat { get { return _level.RoomThreat * _preset.TargetThreatPerRoom * _tuning.Reinforcement; } }
 
-        /// <summary>Living mod-spawned threat at or above this stops further sends.</summary>
+        /// <summary>
+        /// Living mod-spawned threat at or above this stops further sends.
+        /// Example: RoomThreat 5 on Heavy gives max(10, 5 * 1.2 = 6) = 10. The floor keeps small
+        /// levels from capping too low.
+        /// </summary>
         public float AliveCap
         {
-            // A default calibration and Light make Tick usable before the first real StartLevel.
-            // With no spawnable rooms, TotalBudget is 0.
             get
             {
                 // The floor keeps small rooms from getting a cap near zero; the Reinforcement
@@ -152,10 +164,6 @@ namespace Branedor.Sulfur.DynamicPressure
             }
         }
 
-        /// <summary>1.0 normally; shrinks as quiet phases time out repeatedly.</summary>
-        /// Example: RoomThreat 10 on Heavy (1.5) with Reinforcement 1 gives a target of 15.
-        /// Example: RoomThreat 5 on Heavy gives max(10, 5 * 1.2 = 6) = 10. The floor keeps small
-        /// levels from capping too low.
         /// <summary>The portion of the level's budget that main-path progress has unlocked so far.</summary>
         public float UnlockedBudget
         {
@@ -184,6 +192,8 @@ namespace Branedor.Sulfur.DynamicPressure
             _randomRange = randomRange;
             // Gives the fields valid values until the first real StartLevel, so Tick never reads a
             // null preset.
+            // A default calibration and Light make Tick usable before the first real StartLevel.
+            // With no spawnable rooms, TotalBudget is 0.
             StartLevel(default(LevelCalibration), PressurePreset.For(PressureStyle.Light));
         }
 
@@ -214,8 +224,8 @@ namespace Branedor.Sulfur.DynamicPressure
             // reinforcements are not wanted.
             _secondsSinceHit = float.MaxValue;
             _secondsSinceEngaged = float.MaxValue;
-            // The surge timer is armed only by the first engagement in Tick.
             _nextTrickleAt = 0f;
+            // The surge timer is armed only by the first engagement in Tick.
             // No surge is scheduled before the first engagement; the first one is set when the
             // player first engages.
             // Reinforcements wait for the first contact.
@@ -234,24 +244,24 @@ namespace Branedor.Sulfur.DynamicPressure
         /// Records a felt hit, as the fraction of maximum health it removed. Generic source:
         /// it does not need to come from an enemy. Periodic damage counts only what it removed;
         /// other hits count at least <see cref="MinimumHitIntensity"/>.
-        /// <summary>One swing of the meter; ignored unless positive. Pass periodic: true for a
+        /// One swing of the meter; ignored unless positive. Pass periodic: true for a
         /// drain tick (poison/acid) that should resolve over repeated ticks instead of the
-        /// per-hit minimum floor, so a player tanking periodic damage is not instantly pinned.</summary>
+        /// per-hit minimum floor, so a player tanking periodic damage is not instantly pinned.
         /// </summary>
         public void ReportPlayerHit(float lostHealthFraction, bool periodic = false)
         {
-            // Below the floor it still resets the decay window, so a long grind
-            // between weak pokes cannot drain the meter.
-            // A non-periodic hit counts at least 0.04, so a 1% hit adds 4%. A periodic tick adds
-            // only its own fraction.
             // Zero, negative and NaN losses are ignored, so healing or bad readings never reduce
             // intensity or reset the hold timer.
             if (lostHealthFraction <= 0f || float.IsNaN(lostHealthFraction)) { return; }
 
+            // A non-periodic hit counts at least 0.04, so a 1% hit adds 4%. A periodic tick adds
+            // only its own fraction.
             float contribution = periodic
                 ? lostHealthFraction
                 : Math.Max(MinimumHitIntensity, lostHealthFraction);
             Intensity = Clamp01(Intensity + contribution);
+            // Below the floor it still resets the decay window, so a long grind
+            // between weak pokes cannot drain the meter.
             _secondsSinceHit = 0f;
         }
 
@@ -265,8 +275,10 @@ namespace Branedor.Sulfur.DynamicPressure
             ApplyStyle(preset, tuning);
         }
 
+        /// <summary>
         /// The shared tail of StartLevel/ChangeStyle: derives TotalBudget from the
         /// tuning, so StartLevel must set _level first (it does).
+        /// </summary>
         private void ApplyStyle(PressurePreset preset, DirectorTuning tuning)
         {
             _preset = preset;
@@ -286,8 +298,10 @@ namespace Branedor.Sulfur.DynamicPressure
                 _level.LevelThreat * preset.LevelBudgetFraction) * _tuning.Reinforcement;
         }
 
-        /// <summary>Records what a successful spawn actually cost. Failed spawns must not call this.</summary>
-        /// <summary>Only units the director added.</summary>
+        /// <summary>
+        /// Records what a successful spawn actually cost. Failed spawns must not call this.
+        /// Only units the director added.
+        /// </summary>
         public void ReportSpent(float cost)
         {
             // Zero and negative costs are ignored, so spent threat only ever increases.

@@ -16,7 +16,9 @@ namespace Branedor.Sulfur.DynamicPressure
         public float Reinforcement;
         public float Rest;
 
+        /// <summary>
         /// Both factors at 1.
+        /// </summary>
         public static readonly DirectorTuning Neutral = new DirectorTuning { Reinforcement = 1f, Rest = 1f };
     }
 
@@ -38,16 +40,16 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>One decision per frame.</summary>
         public DirectorOrders Tick(DirectorInput input)
         {
-            // A negative or non-finite delta counts as no time, so timers never run backwards.
             var orders = new DirectorOrders();
+            // A negative or non-finite delta counts as no time, so timers never run backwards.
             // A negative or NaN delta counts as zero time.
             var delta = NonNegative(input.DeltaSeconds);
             UpdateIntensity(input, delta);
             // Route progress only rises, so the unlocked budget never shrinks within a level.
-            _highestRoute = System.Math.Max(_highestRoute, input.RouteRoomIndex);
-
             // Route progress is recorded even on turns where spawning is not allowed, so unlocking
             // is not lost.
+            _highestRoute = System.Math.Max(_highestRoute, input.RouteRoomIndex);
+
             // The meter still updates, but phase and engagement timers freeze. A pending warning
             // is cancelled and its reserve released without rescheduling, so a surge may warn
             // again as soon as spawning resumes.
@@ -182,15 +184,15 @@ namespace Branedor.Sulfur.DynamicPressure
             // still waits 3–6 s.
             if (!IsAddingPhase || input.Now < _nextTrickleAt) return;
             _nextTrickleAt = input.Now + _randomRange(TrickleIntervalMin, TrickleIntervalMax);
-            // Trickle may only use a share of what route progress has unlocked so far.
-            // Sends the smallest of the threat deficit, the trickle share and the budget left
-            // after any surge reservation.
             if (input.ModAliveCost >= AliveCap) return;
             var need = TargetThreat - input.WeightedThreat;
             if (need > 0f)
             {
                 // The trickle stops at 70% of the unlocked budget. The rest is left for surges.
+                // Trickle may only use a share of what route progress has unlocked so far.
                 var releaseRemaining = System.Math.Max(0f, UnlockedBudget * TrickleShareOfUnlocked - SpentThreat);
+                // Sends the smallest of the threat deficit, the trickle share and the budget left
+                // after any surge reservation.
                 orders.TrickleBudget = System.Math.Min(need, System.Math.Min(releaseRemaining, AvailableBudget));
             }
         }
@@ -218,10 +220,10 @@ namespace Branedor.Sulfur.DynamicPressure
                 return;
             }
             // A surge is at most one pack and at most what is still available.
-            // Surges are announced only in BuildUp; trickle is the only thing that adds during
-            // Sustain.
             // One surge is never larger than a single pack's budget.
             var available = System.Math.Min(_level.PackBudget, AvailableBudget);
+            // Surges are announced only in BuildUp; trickle is the only thing that adds during
+            // Sustain.
             if (Phase != DirectorPhase.BuildUp
                 || !WantsReinforcements(input)
                 || input.Now < _nextSurgeAt

@@ -11,7 +11,9 @@ namespace Branedor.Sulfur.DynamicPressure
     /// </summary>
     public sealed class DynamicPressureSpawnMarker : MonoBehaviour
     {
+        /// <summary>
         /// Filled in when the unit is spawned.
+        /// </summary>
         public UnitSO sourceUnitSo;
         public float spawnTime;
         public Vector3 spawnPosition;

@@ -22,8 +22,10 @@ namespace Branedor.Sulfur.DynamicPressure
         /// <summary>Mean weighted point cost of a live ladder pick.</summary>
         public float AverageUnitCost;
 
-        /// <summary>Expected threat over the whole level: density rolls per room times the budget each rolled pack is worth.</summary>
+        /// <summary>
+        /// Expected threat over the whole level: density rolls per room times the budget each rolled pack is worth.
         /// The rounded-up number of packs across the spawnable rooms, times the pack budget.
+        /// </summary>
         public float LevelThreat
         {
             get
@@ -39,10 +41,12 @@ namespace Branedor.Sulfur.DynamicPressure
             }
         }
 
+        /// <summary>
+        /// LevelThreat per spawnable room.
         /// The same figure expressed per room.
+        /// </summary>
         // The divisor is at least 1, though LevelThreat is already 0 when there are no
         // spawnable rooms.
-        /// <summary>LevelThreat per spawnable room.</summary>
         public float RoomThreat => LevelThreat / System.Math.Max(1, SpawnableRooms);
     }
 }

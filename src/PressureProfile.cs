@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace Branedor.Sulfur.DynamicPressure
 {
-    /// Everything that changes between the three user-facing pressure levels.
     internal sealed partial class PressurePreset
     {
         /// <summary>
@@ -58,8 +57,10 @@ namespace Branedor.Sulfur.DynamicPressure
             TanksOnlyLate = true,
         };
 
+        /// <summary>
         /// Example: on 8 rooms of RoomThreat 5, Nightmare targets 5 * 2.2 = 11 threat per room and
         /// caps alive cost at max(14, 10) = 14.
+        /// </summary>
         private static readonly PressurePreset Nightmare = new PressurePreset
         {
             PeakIntensity = 0.80f,
