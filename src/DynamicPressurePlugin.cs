@@ -419,7 +419,7 @@ namespace Branedor.Sulfur.DynamicPressure
                 float fraction = unit.MaxHealth > 0f ? lost / unit.MaxHealth : 0f;
                 _director.ReportPlayerHit(fraction, source.isDamageOverTime);
                 _recorder.Record("hit", Time.time, "lost", fraction, "periodic", source.isDamageOverTime,
-                    "source", source.sourceUnit != null && source.sourceUnit.unitSO != null ? source.sourceUnit.unitSO.name : null);
+                    "source", state.OuterSource.sourceUnit != null && state.OuterSource.sourceUnit.unitSO != null ? state.OuterSource.sourceUnit.unitSO.name : null);
                 return;
             }
             DynamicPressureSpawnMarker marker = unit.GetComponent<DynamicPressureSpawnMarker>();
