@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace DynamicPressure.Example
@@ -17,7 +18,7 @@ namespace DynamicPressure.Example
                 {
                     host.Run(line);
                 }
-                catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException || e is IndexOutOfRangeException || e is OverflowException)
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException || e is IndexOutOfRangeException || e is KeyNotFoundException || e is OverflowException)
                 {
                     Console.WriteLine("! " + line.Trim() + ": " + e.Message);
                 }
