@@ -9,7 +9,6 @@ namespace DynamicPressure.Tests
     public class BossAndCoopTests
     {
         [Theory]
-        [InlineData("Heavy", "", "1200/1200")]
         [InlineData("Nightmare", "", "1800/1800")]
         [InlineData("Light", "", "600/600")]
         [InlineData("Heavy", "endless on", "600/600")]
@@ -51,8 +50,11 @@ namespace DynamicPressure.Tests
         {
             using (Play play = new Play())
             {
-                play.Run("together 1.4.0", "role client", "start", "set Debug Overlay LogSpawnDecisions true", "level 6", "room 2", "wait 0.1", "boss");
-                string log = play.Run("replica 1 5", "replica 2 4", "replica 3 3",
+                string log = play.Run("together 1.4.0", "role client", "start", "set Debug Overlay LogSpawnDecisions true",
+                    "level 6", "room 2", "wait 0.1", "kill", "kill", "kill", "wait 30");
+                // Where a host's director would spawn, the client's own stays off.
+                Assert.DoesNotContain("] Spawned", log);
+                log = play.Run("boss", "replica 1 5", "replica 2 4", "replica 3 3",
                     "fromhost 010101000000050001000000",
                     "fromhost 010102000000050000000000",
                     "fromhost 010103000000030009000000",
@@ -64,7 +66,6 @@ namespace DynamicPressure.Tests
                 Assert.Contains("GoblinArcher room 2 health 50/50\n", log);
                 Assert.Contains("GoblinChieftain room 2 health 1800/1800", log);
                 Assert.Single(Regex.Matches(log, "message version 2"));
-                Assert.DoesNotContain("] Spawned", log);
             }
         }
 

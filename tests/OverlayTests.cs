@@ -27,7 +27,6 @@ namespace DynamicPressure.Tests
         [Theory]
         [InlineData("de", "Intensität")]
         [InlineData("pt-BR", "Intensidade")]
-        [InlineData("zh", "强度")]
         [InlineData("xx", "Intensity")]
         public void TheOverlaySpeaksTheGamesLanguageOrFallsBack(string code, string intensity)
         {

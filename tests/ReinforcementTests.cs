@@ -54,12 +54,15 @@ namespace DynamicPressure.Tests
         [InlineData("hub", "SafeZone")]
         [InlineData("pause on", "GameStateNotRunning")]
         [InlineData("endless on", "ChallengeMode")]
+        [InlineData("boss", "BossFight")]
+        [InlineData("room 5", "EndRoomBlocked")]
+        [InlineData("hit 1000", "PlayerDead")]
         public void ABlockedDirectorSendsNothingAndSaysWhy(string block, string reason)
         {
             using (Play play = new Play())
             {
                 play.Run("start", "set Debug Overlay LogSpawnDecisions true", "set General PressureStyle Nightmare", "level 6", "room 2", "wait 2");
-                string log = play.Run(block, "kill", "kill", "kill", "wait 120");
+                string log = play.Run("kill", "kill", "kill", block, "wait 120");
                 Assert.Contains("Block reason: " + reason + ".", log);
                 Assert.Equal(0, Spawned(log));
             }
