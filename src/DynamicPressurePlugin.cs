@@ -417,9 +417,10 @@ namespace Branedor.Sulfur.DynamicPressure
             if (unit.isPlayer)
             {
                 float fraction = unit.MaxHealth > 0f ? lost / unit.MaxHealth : 0f;
+                Unit origin = state.OuterSource.sourceUnit;
                 _director.ReportPlayerHit(fraction, source.isDamageOverTime);
                 _recorder.Record("hit", Time.time, "lost", fraction, "periodic", source.isDamageOverTime,
-                    "source", state.OuterSource.sourceUnit != null && state.OuterSource.sourceUnit.unitSO != null ? state.OuterSource.sourceUnit.unitSO.name : null);
+                    "source", origin != null && origin.unitSO != null ? origin.unitSO.name : null);
                 return;
             }
             DynamicPressureSpawnMarker marker = unit.GetComponent<DynamicPressureSpawnMarker>();
