@@ -2,7 +2,7 @@ namespace Branedor.Sulfur.DynamicPressure
 {
     /// <summary>
     /// Everything that changes between the three user-facing pressure levels.
-    /// Difficulty-owned director tuning. This class and the named presets in PressureProfile.cs
+    /// Difficulty-owned director tuning. This class and the named presets in PressurePreset.Styles.cs
     /// hold the difficulty's balance numbers: the engine beside it takes a preset
     /// as an argument and runs identically on any of them. Values form the
     /// Light/Heavy/Nightmare table.
