@@ -125,7 +125,7 @@ namespace Branedor.Sulfur.DynamicPressure
         //  Newest first: the stamp sorts as text and a second counter beats the plain name.
         private FileInfo[] Files(string prefix)
         {
-            return new DirectoryInfo(_directory).GetFiles(prefix + "*.jsonl")
+            return new DirectoryInfo(_directory).GetFiles(prefix + "*" + Extension)
                 .OrderByDescending(f => Stamp(f.Name, prefix), StringComparer.Ordinal)
                 .ThenByDescending(f => Suffix(f.Name, prefix))
                 .ToArray();

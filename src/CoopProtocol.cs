@@ -87,7 +87,7 @@ namespace Branedor.Sulfur.DynamicPressure
             multiplier = System.BitConverter.ToSingle(payload, 2);
             // Only finite multipliers from 1 to 3 pass, so 0.5 or 4 is refused.
             return !float.IsNaN(multiplier) && !float.IsInfinity(multiplier)
-                && multiplier >= 1f && multiplier <= 3f;
+                && multiplier >= BossHealthScaler.MinMultiplier && multiplier <= BossHealthScaler.MaxMultiplier;
         }
     }
 }
